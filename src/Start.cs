@@ -28,7 +28,7 @@ namespace Velvifen.Tools.ChangeIP
 					ipConfig.ShowManual();
 				if (arguments.doc)
 				{
-					System.Diagnostics.Process.Start("http://www.toolmaker.example/ChangeIP/Docs/");
+					System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("http://www.toolmaker.example/ChangeIP/Docs/") { UseShellExecute = true });
 					return;
 				}
 
