@@ -294,7 +294,7 @@ namespace Velvifen.Tools.ChangeIP
 				//dns
 				Console.WriteLine("DNS Server                :    " + ShowWMIArray(mo["DNSServerSearchOrder"]));
 				Console.WriteLine("DNSHostName               :    " + mo["DNSHostName"]);
-				Console.WriteLine("SuffixSearchOrder         :    " + mo["DNSDomainSuffixSearchOrder"]);
+				Console.WriteLine("SuffixSearchOrder         :    " + ShowWMIArray(mo["DNSDomainSuffixSearchOrder"]));
 				Console.WriteLine("DomainDNSRegistration     :    " + mo["DomainDNSRegistrationEnabled"]);
 				Console.WriteLine("FullDomainRegistration    :    " + mo["FullDNSRegistrationEnabled"]);
 				Console.WriteLine();
@@ -316,10 +316,10 @@ namespace Velvifen.Tools.ChangeIP
 		{
 			StringBuilder sb = new StringBuilder();
 			//dump current config to file
-			string IpAddresses    = string.Join(",", (string[])(mo["IPAddress"]));
-			string SubnetMasks    = string.Join(",", (string[])(mo["IPSubnet"]));
-			string Gateways       = string.Join(",", (string[])(mo["DefaultIPGateway"]));
-			string DnsServers     = string.Join(",", (string[])(mo["DNSServerSearchOrder"]));
+			string IpAddresses    = string.Join(",", (string[])(mo["IPAddress"]) ?? new string[0]);
+			string SubnetMasks    = string.Join(",", (string[])(mo["IPSubnet"]) ?? new string[0]);
+			string Gateways       = string.Join(",", (string[])(mo["DefaultIPGateway"]) ?? new string[0]);
+			string DnsServers     = string.Join(",", (string[])(mo["DNSServerSearchOrder"]) ?? new string[0]);
 			
 			sb.AppendFormat("/eth {0} /ip {1} /mask {2} /gw {3} /dns {4}" , mo["Index"], IpAddresses, SubnetMasks, Gateways, DnsServers);
 			

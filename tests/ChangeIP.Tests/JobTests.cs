@@ -144,12 +144,15 @@ namespace Velvifen.Tools.ChangeIP.Tests
 			Assert.Contains("DNS Server                :    " + dns + "\n", output);
 		}
 
-		[Fact]
-		public void DumpWritesTheConfigAsAChangeIPCommand()
+		[Theory]
+		[InlineData("", "ChangeIP /eth 2 /ip 203.0.113.50 /mask 255.255.255.0 /gw 203.0.113.1 /dns 203.0.113.1")]
+		[InlineData("/eth 2 /dhcpdns", "ChangeIP /eth 2 /ip 203.0.113.50 /mask 255.255.255.0 /gw 203.0.113.1 /dns ")]
+		public void DumpWritesTheConfigAsAChangeIPCommand(string before, string command)
 		{
 			string file = repository + ".cmd";
+			run(before);
 			Assert.Equal("Config dumped to: " + file + "\n", run("/eth 2 /dump " + file));
-			Assert.Equal("ChangeIP /eth 2 /ip 203.0.113.50 /mask 255.255.255.0 /gw 203.0.113.1 /dns 203.0.113.1", File.ReadAllText(file));
+			Assert.Equal(command, File.ReadAllText(file));
 			File.Delete(file);
 		}
 
