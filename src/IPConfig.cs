@@ -426,12 +426,12 @@ namespace Velvifen.Tools.ChangeIP
 
 		private void setIPDhcp()
 		{
-			ManagementBaseObject objNewADGSIP  = null;
+			ManagementBaseObject objNewDHCP    = null;
 			ManagementBaseObject objSetDHCP    = null;
 
-			objNewADGSIP   = mo.GetMethodParameters("EnableDHCP");
+			objNewDHCP     = mo.GetMethodParameters("EnableDHCP");
 			// EnableDHCP is invoked with its default parameters, and no static values are passed.
-			objSetDHCP     = mo.InvokeMethod("EnableDHCP", objNewADGSIP, null);
+			objSetDHCP     = mo.InvokeMethod("EnableDHCP", objNewDHCP, null);
 			Trace.WriteLineIf(Verbose, "Return Code : " + objSetDHCP["ReturnValue"].ToString());
 		}
 		
