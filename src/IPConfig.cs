@@ -473,7 +473,7 @@ namespace Velvifen.Tools.ChangeIP
 				}
 
 				j += words[i].Length;
-				sb.Append(words[i].ToString());
+				sb.Append(words[i]);
 				sb.Append(" ");
 			}
 
